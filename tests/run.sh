@@ -49,5 +49,15 @@ check "install publishes the .inf as oem0.inf" cmp -s "$A" "$SystemRoot/INF/oem0
 check "install adds the certificate to the Root store" in_trust "$tmp/A/A.cer"
 run -i "$tmp/A/missing.inf"
 check "install of a missing .inf fails" says "$tmp/A/missing.inf unsuccessfully installed"
+# uninstall: never installed, then installed and uninstalled
+fresh
+run -u "$A"
+check "uninstall of a package never installed fails" says "$A unsuccessfully uninstalled"
+run -i "$A"
+run -u "$A"
+check "uninstall prints success" says "oem0.inf successfully uninstalled"
+check "uninstall removes the .inf from the store" not test -e "$SystemRoot/INF/oem0.inf"
+check "uninstall removes the certificate from the Root store" not in_trust "$tmp/A/A.cer"
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]

@@ -64,10 +64,10 @@ namespace infcopy_vista
                 [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string OEMSourceMediaLocation, 
                 OemSourceMediaType OEMSourceMediaType, 
                 OemCopyStyle CopyStyle, 
-                [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string DestinationInfFileName, 
+                [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]System.Text.StringBuilder DestinationInfFileName, 
                 int DestinationInfFileNameSize, 
                 ref int RequiredSize, 
-                [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string DestinationInfFileNameComponent
+                IntPtr DestinationInfFileNameComponent
             );
 
         [System.Runtime.InteropServices.DllImport("setupapi.dll")]
@@ -166,6 +166,7 @@ namespace infcopy_vista
             bool doInstall = false;
             int dwRequiredSize = 0;
             string lpszDestinationFile = "";
+            System.Text.StringBuilder lpszDestinationBuffer = new System.Text.StringBuilder(MAX_PATH);
             string lpszDestinationFilePart = "";
             string lpszDirectory = "";
             string lpszNoExt = "";
@@ -218,14 +219,15 @@ namespace infcopy_vista
                 if (!SetupCopyOEMInf(lpszInfFile, lpszDirectory,
                                 OemSourceMediaType.SPOST_PATH,
                                 OemCopyStyle.SP_COPY_NOOVERWRITE,
-                                lpszDestinationFile,
+                                lpszDestinationBuffer,
                                 MAX_PATH,
                                 ref dwRequiredSize,
-                                lpszDestinationFilePart))
+                                IntPtr.Zero))
                 {
                     err = GetLastError();
                     success = false;
                 }
+                lpszDestinationFilePart = Path.GetFileName(lpszDestinationBuffer.ToString());
 
                 if (lpszDestinationFilePart != null && lpszDestinationFilePart.Length > 0)
                 {
