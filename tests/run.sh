@@ -41,7 +41,7 @@ for args in "" "-x" "-i"; do
     check "usage for '$args'" shows_usage
 done
 
-# install: the package, a missing .inf
+# install: the package, a missing .inf, a second package beside the first
 fresh
 run -i "$A"
 check "install prints success" says "$A successfully installed"
@@ -49,11 +49,20 @@ check "install publishes the .inf as oem0.inf" cmp -s "$A" "$SystemRoot/INF/oem0
 check "install adds the certificate to the Root store" in_trust "$tmp/A/A.cer"
 run -i "$tmp/A/missing.inf"
 check "install of a missing .inf fails" says "$tmp/A/missing.inf unsuccessfully installed"
-# uninstall: never installed, then installed and uninstalled
+run -i "$B"
+check "second package installs" says "$B successfully installed"
+check "second package is published as oem1.inf" cmp -s "$B" "$SystemRoot/INF/oem1.inf"
+run -u "$A"
+check "uninstall of the first names oem0.inf" says "oem0.inf successfully uninstalled"
+run -u "$B"
+check "uninstall of the second names oem1.inf" says "oem1.inf successfully uninstalled"
+
+# uninstall: never installed, installed twice, then uninstalled
 fresh
 run -u "$A"
 check "uninstall of a package never installed fails" says "$A unsuccessfully uninstalled"
-run -i "$A"
+run -i "$A"; run -i "$A"
+check "second install names the published .inf" says "$A already installed as oem0.inf"
 run -u "$A"
 check "uninstall prints success" says "oem0.inf successfully uninstalled"
 check "uninstall removes the .inf from the store" not test -e "$SystemRoot/INF/oem0.inf"

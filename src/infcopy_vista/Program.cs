@@ -231,7 +231,7 @@ namespace infcopy_vista
 
                 if (lpszDestinationFilePart != null && lpszDestinationFilePart.Length > 0)
                 {
-                    Microsoft.Win32.RegistryKey driver = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(LPSZ_DRIVER_KEYNAME);
+                    Microsoft.Win32.RegistryKey driver = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(LPSZ_DRIVER_KEYNAME, true);
                     if (driver == null)
                     {
                         driver = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(LPSZ_DRIVER_KEYNAME);
@@ -241,7 +241,7 @@ namespace infcopy_vista
                         driver.SetValue(lpszNoExt, lpszDestinationFilePart , Microsoft.Win32.RegistryValueKind.String);
                         driver.Close();
                     }
-                    driver = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(LPSZ_DRIVERDIR_KEYNAME);
+                    driver = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(LPSZ_DRIVERDIR_KEYNAME, true);
                     if (driver == null)
                     {
                         driver = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(LPSZ_DRIVERDIR_KEYNAME);
