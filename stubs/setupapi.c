@@ -79,12 +79,8 @@ int SetupCopyOEMInf(const char *source, const char *mediaLocation, int mediaType
     }
     closedir(dir);
 
-    if (found >= 0)
-    {
-        n = found;
-        snprintf(path, sizeof path, "%s/oem%d.inf", store, n);
-    }
-    else
+    /* path names the package found; else it is copied to the lowest free oemN.inf */
+    if (found < 0)
     {
         for (n = 0; snprintf(path, sizeof path, "%s/oem%d.inf", store, n), (f = fopen(path, "rb")) != NULL; n++)
             fclose(f);
