@@ -18,7 +18,8 @@ check() { # name, then a command that must succeed
     if "$@"; then passed=$((passed + 1)); else failed=$((failed + 1)); printf 'FAIL: %s\n%s\n' "$name" "$out"; fi
 }
 not() { ! "$@"; }
-run() { out=$(mono "$EXE" "$@" 2>&1); }
+run() { out=$(mono "$EXE" "$@" 2>&1); rc=$?; }
+exits() { [[ $rc == "$1" ]]; }
 says() { [[ $out == "$1" ]]; }
 shows_usage() { [[ $out == *"Incorrect usage"*"Installs the .inf file"*"Uninstalls the .inf file"* ]]; }
 fresh() {
@@ -39,16 +40,19 @@ fresh
 for args in "" "-x" "-i"; do
     run $args
     check "usage for '$args'" shows_usage
+    check "usage for '$args' exits 1" exits 1
 done
 
 # install: the package, a missing .inf, a second package beside the first
 fresh
 run -i "$A"
 check "install prints success" says "$A successfully installed"
+check "install exits 0" exits 0
 check "install publishes the .inf as oem0.inf" cmp -s "$A" "$SystemRoot/INF/oem0.inf"
 check "install adds the certificate to the Root store" in_trust "$tmp/A/A.cer"
 run -i "$tmp/A/missing.inf"
 check "install of a missing .inf fails" says "$tmp/A/missing.inf unsuccessfully installed"
+check "failed install exits 1" exits 1
 run -i "$B"
 check "second package installs" says "$B successfully installed"
 check "second package is published as oem1.inf" cmp -s "$B" "$SystemRoot/INF/oem1.inf"
@@ -63,6 +67,7 @@ run -u "$A"
 check "uninstall of a package never installed fails" says "$A unsuccessfully uninstalled"
 run -i "$A"; run -i "$A"
 check "second install names the published .inf" says "$A already installed as oem0.inf"
+check "second install exits 0" exits 0
 run -u "$A"
 check "uninstall prints success" says "oem0.inf successfully uninstalled"
 check "uninstall removes the .inf from the store" not test -e "$SystemRoot/INF/oem0.inf"

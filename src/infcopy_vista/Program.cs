@@ -151,13 +151,12 @@ namespace infcopy_vista
         [RegistryPermission(SecurityAction.Demand, ViewAndModify = "HKEY_LOCAL_MACHINESoftware\\Slacker\\Driver")]
         [RegistryPermission(SecurityAction.Demand, ViewAndModify = "HKEY_LOCAL_MACHINESoftware\\Slacker\\DriverDir")]
         [StorePermission(SecurityAction.Demand, OpenStore = true)]
-        private static void Main(string[] argv)
+        private static int Main(string[] argv)
         {
             if (argv.Length < 1)
             {
                 String cmd = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                usage(cmd);
-                return;
+                return usage(cmd);
             }
 
             long err = 0;
@@ -178,8 +177,7 @@ namespace infcopy_vista
                 if (argv.Length < 2)
                 {
                     String cmd = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                    usage(cmd);
-                    return;
+                    return usage(cmd);
                 }
                 lpszInfFile = argv[1];
             }
@@ -190,16 +188,14 @@ namespace infcopy_vista
                     if (argv.Length < 2)
                     {
                         String cmd = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                        usage(cmd);
-                        return;
+                        return usage(cmd);
                     }
                     lpszInfFile = argv[1];
                 }
                 else
                 {
                     String cmd = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                    usage(cmd);
-                    return;
+                    return usage(cmd);
                 }
 
             lpszDirectory = Path.GetDirectoryName(lpszInfFile);
@@ -331,7 +327,7 @@ namespace infcopy_vista
                 }
             }
 
-            return;
+            return (success || err == ERROR_FILE_EXISTS) ? 0 : 1;
         }
     }
 }
