@@ -72,7 +72,7 @@ namespace infcopy_vista
 
         [System.Runtime.InteropServices.DllImport("setupapi.dll")]
         public static extern bool SetupUninstallOEMInf(
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string SourceInfFileName, 
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string InfFileName, 
             int flags, 
             IntPtr reserved
             );
